@@ -86,7 +86,7 @@ namespace Pauza
         {
             string[] ips=CheckIps(raw);string s=Core.Read(Core.Hosts);var e=Extensions.Find(s,session);
             if(e.End==null||e.End<=DateTime.UtcNow.AddSeconds(20))throw new Exception("Сеанс истёк или скоро закончится.");
-            Core.CheckRelease(session,e.End.Value);
+            Core.CheckRelease(session,e.End);
             string guid=Guid.NewGuid().ToString("N");
             dynamic fw = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
             int mask = (int)fw.CurrentProfileTypes; int[] bits={1,2,4};
@@ -99,12 +99,12 @@ namespace Pauza
                 if(Extensions.Find(Core.Latin.GetString(new BinaryReader(k).ReadBytes((int)k.Length)),session).End!=e.End||DateTime.UtcNow.AddSeconds(15)>=e.End)return 3;
                 // The cleanup task is registered before any rule exists, so each added rule
                 // already has a removal scheduled.
-                Schedule(guid,e.End.Value);
+                Schedule(guid,e.End);
                 var names=new List<string>();try{foreach(int proto in new[]{6,17}){
                     if(DateTime.UtcNow.AddSeconds(3)>=e.End)throw new Exception("Время сеанса истекло.");
                     dynamic rule=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule",true));
                     string name=Prefix+guid+(proto==6?"-TCP":"-UDP"); rule.Name=name;
-                    rule.Description="Пауза • Сеанс "+session+" • до "+e.End.Value.ToLocalTime().ToString("s"); rule.Direction=2; rule.Protocol=proto; rule.RemotePorts="80,443"; rule.RemoteAddresses=string.Join(",",ips);rule.Profiles=int.MaxValue; rule.Action=0; rule.Enabled=true;
+                    rule.Description="Пауза • Сеанс "+session+" • до "+e.End.ToLocalTime().ToString("s"); rule.Direction=2; rule.Protocol=proto; rule.RemotePorts="80,443"; rule.RemoteAddresses=string.Join(",",ips);rule.Profiles=int.MaxValue; rule.Action=0; rule.Enabled=true;
                     fw.Rules.Add(rule);names.Add(name);
                     dynamic saved=fw.Rules.Item(name);
                     // The rule is read back, and its Enabled, Action, Direction and Protocol must
