@@ -69,7 +69,7 @@ namespace Pauza
         {
             string[] others = local.Concat(external.Keys).Except(plan.Names).Distinct().OrderBy(v => v).ToArray();
             string text = ip + "\r\n" + string.Join(", ", plan.Sites(ip)) + "\r\n";
-            if (others.Length > 0) text += "Другие домены (" + others.Length + ")\r\n" + string.Join("\r\n", others.Select(s => "  " + s));
+            if (others.Length > 0) text += "Другие домены (" + others.Length + ")\r\n" + string.Join("\r\n", others.Select(s => "  " + s + (external.ContainsKey(s) ? " · " + external[s] : "")));
             else text += "Другие домены не найдены. Список может быть неполным.";
             if (remoteError) text += "\r\nИстория DNS недоступна.";
             if (localError) text += "\r\nЛокальный кеш DNS недоступен.";

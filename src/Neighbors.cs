@@ -85,7 +85,7 @@ namespace Pauza
         {
             Firewall.CheckIps(ip);
             if (ServicePointManager.SecurityProtocol != 0) ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var request = (HttpWebRequest)WebRequest.Create("https://api.mnemonic.no/pdns/v3/" + IPAddress.Parse(ip) + "?limit=100&rrType=" + (ip.Contains(":") ? "aaaa" : "a"));
+            var request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("PAUZA_HISTORY") ?? "https://api.mnemonic.no/pdns/v3/") + IPAddress.Parse(ip) + "?limit=100&rrType=" + (ip.Contains(":") ? "aaaa" : "a"));
             request.UserAgent = "Pauza/1.5.1"; request.Accept = "application/json"; request.AllowAutoRedirect = false;
             request.Timeout = 6500; request.ReadWriteTimeout = 6500;
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
