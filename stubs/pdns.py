@@ -3,14 +3,14 @@
 
 Serves GET <base path><ip>?limit=N&rrType=a|aaaa from a JSON file of records
 (query, answer, rrtype, lastSeenTimestamp in ms) loaded at start, and answers
-429 past a number of requests a minute, as the real service's limit does.
+429 past a number of requests a minute (the code's service-limit path).
 
     python3 stubs/pdns.py <port> <data.json> [requests per minute, default 30]
 """
 import json
 import sys
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 port, data_file = int(sys.argv[1]), sys.argv[2]
@@ -44,4 +44,4 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(raw)
 
 
-ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+HTTPServer(("127.0.0.1", port), Handler).serve_forever()
