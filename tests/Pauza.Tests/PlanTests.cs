@@ -31,6 +31,14 @@ namespace Pauza.Tests
         }
 
         [Fact]
+        public void PublicAddressesBeside192ReservedRangesAreKept()
+        {
+            Assert.Equal(new[] { "192.0.43.10", "192.88.1.1" }, Block.Resolve("example.com", name => new[] { "192.0.43.10", "192.88.1.1" }).Ips);
+            foreach (string reserved in new[] { "192.0.0.8", "192.0.2.1", "192.88.99.1" })
+                Assert.Throws<Exception>(() => Block.Resolve("example.com", name => new[] { reserved }));
+        }
+
+        [Fact]
         public void UnpackRefusesTamperedPlans()
         {
             Assert.ThrowsAny<Exception>(() => Block.Unpack("b.example,a.example", A, "0;0"));
