@@ -139,7 +139,7 @@ namespace Pauza
         internal static int Days(string value)
         {
             int n;
-            return int.TryParse(value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out n) && n >= 1 && n <= 365 ? n : 0;
+            return int.TryParse(value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out n) && n >= 1 && n <= Core.MaxDays ? n : 0;
         }
 
         /// <summary>

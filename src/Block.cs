@@ -130,7 +130,7 @@ namespace Pauza
             Action<string, DateTime> register, Action<string, string[]> policies, Action flush, Func<string, string, int> install,
             Func<string[], bool> verify)
         {
-            if (days < 1 || days > 365) throw new ArgumentException("Укажи срок от 1 до 365 дней.");
+            if (days < 1 || days > Core.MaxDays) throw new ArgumentException("Укажи срок от 1 до 365 дней.");
             string hosts = Core.Read(path);
             var groupsBefore = Extensions.Groups(hosts);
             // The run stops before preflight or any write if the hosts groups no longer match

@@ -59,7 +59,7 @@ internal static class Extensions {
         }
 
         internal static DateTime Target(DateTime now, int days) {
-            if (days < 1 || days > 365) throw new ArgumentException("Укажи от 1 до 365 дней.");
+            if (days < 1 || days > Core.MaxDays) throw new ArgumentException("Укажи от 1 до 365 дней.");
             var target = now.AddDays(days);
             // Drops the sub-second part so the end time is a whole second, e.g. ticks ending in
             // ...2345678 lose 2345678.
@@ -231,7 +231,7 @@ internal static class Extensions {
         public static void Floor(DateTime target, string expected) {
             // Accepts targets later than now and at most 365 days plus 2 seconds ahead, the slack
             // covering time passed since Target.
-            if (target > DateTime.UtcNow.AddDays(365).AddSeconds(2) || target <= DateTime.UtcNow) throw new Exception("Недопустимая дата.");
+            if (target > DateTime.UtcNow.AddDays(Core.MaxDays).AddSeconds(2) || target <= DateTime.UtcNow) throw new Exception("Недопустимая дата.");
             var groups = Groups(Core.Read(Core.Hosts));
             // The caller's Signature must still match, so the list the user reviewed is the one
             // that gets changed.
