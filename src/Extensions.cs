@@ -105,10 +105,10 @@ internal static class Extensions {
             return result.ToArray();
         }
 
-        private static System.Collections.Generic.IEnumerable<dynamic> Rules(string session) {
+        private static IEnumerable<dynamic> Rules(string session) {
             RulesGuard(session);
             dynamic policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
-            var result = new System.Collections.Generic.List<dynamic>();
+            var result = new List<dynamic>();
             foreach (dynamic rule in policy.Rules) {
                 string name = rule.Name;
                 // The cheap name-prefix test comes first, so the description COM property is read
@@ -209,7 +209,7 @@ internal static class Extensions {
                     // Set before writing, so a partial write of the marker is also reverted.
                     wroteClock = true;
                     stream.Position = offset;
-                    stream.Write(System.Text.Encoding.ASCII.GetBytes(after), 0, after.Length);
+                    stream.Write(Encoding.ASCII.GetBytes(after), 0, after.Length);
                     stream.Flush(true);
                     stream.Position = offset;
                     // Reads the digits back from disk to confirm the flushed write.
@@ -217,7 +217,7 @@ internal static class Extensions {
                 }
                 catch (Exception error) {
                     var failures = new List<string>();
-                    if (wroteClock) try { stream.Position = offset; stream.Write(System.Text.Encoding.ASCII.GetBytes(before), 0, before.Length); stream.Flush(true); } catch { failures.Add("hosts"); }
+                    if (wroteClock) try { stream.Position = offset; stream.Write(Encoding.ASCII.GetBytes(before), 0, before.Length); stream.Flush(true); } catch { failures.Add("hosts"); }
                     // The stack restores tasks in reverse order, and each restore is checked
                     // against the old XML. Failures are collected rather than thrown, so every
                     // remaining step is still attempted.
