@@ -11,19 +11,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Management;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Xml;
 using System.Xml.Linq;
 
 namespace Pauza {
