@@ -81,27 +81,27 @@ namespace Pauza
         }
         public static int Install(string session,string raw)
         {
-            string[] ips=CheckIps(raw);string s=Core.Read(Core.Hosts);var e=Extensions.Find(s,session);
-            if(e.End==null||e.End<=DateTime.UtcNow.AddSeconds(20))throw new Exception("Сеанс истёк или скоро закончится.");
-            Core.CheckRelease(session,e.End);
-            string guid=Guid.NewGuid().ToString("N");
+            string[] ips=CheckIps(raw);var group=Extensions.Find(Core.Read(Core.Hosts),session);
+            if(group.End==null||group.End<=DateTime.UtcNow.AddSeconds(20))throw new Exception("Сеанс истёк или скоро закончится.");
+            Core.CheckRelease(session,group.End);
+            string batch=Guid.NewGuid().ToString("N");
             dynamic fw = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
             int mask = (int)fw.CurrentProfileTypes; int[] bits={1,2,4};
             foreach(int b in bits)if((mask&b)!=0&&!(bool)fw.FirewallEnabled[b])throw new Exception("Брандмауэр Windows отключён в активном профиле. Правила не добавлены.");
             // Holding the hosts file open with FileShare.Read blocks writers while the session end
             // is re-read and compared. A changed end, or less than 15 seconds left, returns 3
             // without adding rules.
-            using(var k=new FileStream(Core.Hosts,FileMode.Open,FileAccess.Read,FileShare.Read)){
+            using(var stream=new FileStream(Core.Hosts,FileMode.Open,FileAccess.Read,FileShare.Read)){
                 // Conservatively reject a session with less than 15 seconds left.
-                if(Extensions.Find(Core.Latin.GetString(new BinaryReader(k).ReadBytes((int)k.Length)),session).End!=e.End||DateTime.UtcNow.AddSeconds(15)>=e.End)return 3;
+                if(Extensions.Find(Core.Latin.GetString(new BinaryReader(stream).ReadBytes((int)stream.Length)),session).End!=group.End||DateTime.UtcNow.AddSeconds(15)>=group.End)return 3;
                 // The cleanup task is registered before any rule exists, so each added rule
                 // already has a removal scheduled.
-                Schedule(guid,e.End);
+                Schedule(batch,group.End);
                 var names=new List<string>();try{foreach(int proto in new[]{6,17}){
-                    if(DateTime.UtcNow.AddSeconds(3)>=e.End)throw new Exception("Время сеанса истекло.");
+                    if(DateTime.UtcNow.AddSeconds(3)>=group.End)throw new Exception("Время сеанса истекло.");
                     dynamic rule=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule",true));
-                    string name=Prefix+guid+(proto==6?"-TCP":"-UDP"); rule.Name=name;
-                    rule.Description="Пауза • Сеанс "+session+" • до "+e.End.ToLocalTime().ToString("s"); rule.Direction=2; rule.Protocol=proto; rule.RemotePorts="80,443"; rule.RemoteAddresses=string.Join(",",ips);rule.Profiles=int.MaxValue; rule.Action=0; rule.Enabled=true;
+                    string name=Prefix+batch+(proto==6?"-TCP":"-UDP"); rule.Name=name;
+                    rule.Description="Пауза • Сеанс "+session+" • до "+group.End.ToLocalTime().ToString("s"); rule.Direction=2; rule.Protocol=proto; rule.RemotePorts="80,443"; rule.RemoteAddresses=string.Join(",",ips);rule.Profiles=int.MaxValue; rule.Action=0; rule.Enabled=true;
                     fw.Rules.Add(rule);names.Add(name);
                     dynamic saved=fw.Rules.Item(name);
                     // The rule is read back, and its Enabled, Action, Direction and Protocol must
