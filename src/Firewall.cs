@@ -82,7 +82,7 @@ namespace Pauza
         public static int Install(string session,string raw)
         {
             string[] ips=CheckIps(raw);var group=Extensions.Find(Core.Read(Core.Hosts),session);
-            if(group.End==null||group.End<=DateTime.UtcNow.AddSeconds(20))throw new Exception("Сеанс истёк или скоро закончится.");
+            if(group.End<=DateTime.UtcNow.AddSeconds(20))throw new Exception("Сеанс истёк или скоро закончится.");
             Core.CheckRelease(session,group.End);
             string batch=Guid.NewGuid().ToString("N");
             dynamic fw = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
