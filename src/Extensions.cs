@@ -151,10 +151,7 @@ internal static class Extensions {
 
         internal class Change {
             public string Name; public string Before; public string After;
-            /// <summary>
-            /// The second argument becomes Before and the third After.
-            /// </summary>
-            public Change(string n, string a, string b) { Name = n; Before = a; After = b; }
+            public Change(string name, string before, string after) { Name = name; Before = before; After = after; }
         }
 
         /// <summary>
