@@ -173,7 +173,7 @@ namespace Pauza
                             // are "3", "2", "1".
                             for (int n = patterns.Count - 1; n >= 0; n--)
                             {
-                                var book = patterns[n];
+                                var pattern = patterns[n];
                                 string number = (n + 1).ToString();
                                 string bookName = i + "." + number;
 
@@ -188,8 +188,8 @@ namespace Pauza
 
                                 // The ledger entry is written before the policy value, and the
                                 // policy value is rewritten only when it differs.
-                                books[book.Id].SetValue(bookName, book.Value, RegistryValueKind.String);
-                                if (value != book.Value) key.SetValue(number, book.Value, RegistryValueKind.String);
+                                books[pattern.Id].SetValue(bookName, pattern.Value, RegistryValueKind.String);
+                                if (value != pattern.Value) key.SetValue(number, pattern.Value, RegistryValueKind.String);
                             }
 
                             foreach (KeyValuePair<string, string> value in values)
