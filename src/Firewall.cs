@@ -65,10 +65,10 @@ namespace Pauza
         }
         internal static string[] CheckIps(string raw)
         {
-            string[] bits=raw.Split(',').Distinct().ToArray();
-            if(bits.Length==0||bits.Length>128)throw new Exception("За один раз можно добавить до 128 IP.");
-            IPAddress ip;foreach(var b in bits)if(!IPAddress.TryParse(b,out ip)||!Public(ip)||ip.ToString()!=b||b.Contains("%"))throw new Exception("В списке присутствует недопустимый адрес.");
-            return bits;
+            string[] items=raw.Split(',').Distinct().ToArray();
+            if(items.Length==0||items.Length>128)throw new Exception("За один раз можно добавить до 128 IP.");
+            IPAddress ip;foreach(var item in items)if(!IPAddress.TryParse(item,out ip)||!Public(ip)||ip.ToString()!=item||item.Contains("%"))throw new Exception("В списке присутствует недопустимый адрес.");
+            return items;
         }
         public static void Preflight()
         {
