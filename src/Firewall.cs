@@ -86,7 +86,7 @@ namespace Pauza
             Core.CheckRelease(session,group.End);
             string batch=Guid.NewGuid().ToString("N");
             dynamic fw = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
-            int mask = (int)fw.CurrentProfileTypes; int[] bits={1,2,4};
+            int mask = fw.CurrentProfileTypes; int[] bits={1,2,4};
             foreach(int b in bits)if((mask&b)!=0&&!(bool)fw.FirewallEnabled[b])throw new Exception("Брандмауэр Windows отключён в активном профиле. Правила не добавлены.");
             // Holding the hosts file open with FileShare.Read blocks writers while the session end
             // is re-read and compared. A changed end, or less than 15 seconds left, returns 3
